@@ -1,0 +1,3 @@
+namespace SQLBulwark.Core.Updates;
+
+public enum UpdateNoticeKind { NewVersion, Ratchet }
