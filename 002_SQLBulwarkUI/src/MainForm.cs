@@ -384,7 +384,7 @@ internal sealed class MainForm : Form
             return;
         }
 
-        using var dlg = new InstanceDialog();
+        using var dlg = new InstanceDialog(null);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         // The password is saved before the server is added. If saving fails, a warning shows, but
         // the server is still added and saved.
@@ -602,7 +602,7 @@ internal sealed class MainForm : Form
         var accepted = Accepted(scan.InstanceId);
         // Order: failures before could-not-check, then highest severity, then rule id (ordinal, so
         // the order is the same on every machine).
-        foreach (var r in scan.Results.Where(x => x.Status is RuleStatus.Fail or RuleStatus.Error)
+        foreach (var r in scan.Results.Where(x => x.Status is RuleStatus.Fail or RuleStatus.Unknown)
                                       .OrderByDescending(x => x.Status == RuleStatus.Fail)
                                       .ThenByDescending(x => x.Severity)
                                       .ThenBy(x => x.RuleId, StringComparer.Ordinal))
@@ -610,7 +610,7 @@ internal sealed class MainForm : Form
             var open = Scoring.OpenItems(r, accepted).Count;
             // Error results always show "could not check". A failure shows "accepted" only when
             // every one of its items is accepted.
-            var flag = r.Status == RuleStatus.Error ? "could not check" : open == 0 ? "accepted" : "open";
+            var flag = r.Status == RuleStatus.Unknown ? "could not check" : open == 0 ? "accepted" : "open";
             var item = new ListViewItem(new[]
             {
                 r.Severity.ToString(), r.RuleId, r.Title, r.Items.Count.ToString(), flag,
@@ -633,7 +633,7 @@ internal sealed class MainForm : Form
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"{r.RuleId}  {r.Title}   [{r.Severity}]").AppendLine();
         sb.AppendLine("Why it matters: " + r.Why).AppendLine();
-        if (r.Status == RuleStatus.Error)
+        if (r.Status == RuleStatus.Unknown)
             sb.AppendLine("Could not check: " + r.Message);
 
         for (var i = 0; i < r.Items.Count; i++)
@@ -965,7 +965,7 @@ internal sealed class MainForm : Form
                 row.Controls.Add(button);
             }
 
-            if (n.Kind == UpdateNoticeKind.NewRelease)
+            if (n.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (n.ReleaseNotesUrl is not null) Action("Release notes", () => OpenUrl(n.ReleaseNotesUrl));
                 Action("Skip this version", () => _updateModel.SkipVersion(n));

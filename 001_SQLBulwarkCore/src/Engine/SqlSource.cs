@@ -1,4 +1,6 @@
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
+using System.Globalization;
+using SQLBulwark.Core.Config;
 
 namespace SQLBulwark.Core.Engine;
 
@@ -40,4 +42,55 @@ public static class ScanLoginScript
         "-- OPTIONAL: the password-strength checks (blank, same-as-name, common passwords) read password hashes, which needs CONTROL SERVER.\r\n" +
         "-- CONTROL SERVER is a very strong right. Grant it only if you want those checks; without it they are shown as \"could not check\".\r\n" +
         "-- USE [master]; GRANT CONTROL SERVER TO [sqlbulwark_scan];";
+}
+
+/// <summary>
+/// One connection to one instance, always encrypted. Each query names its database, master when
+/// none is given; every value comes back as an invariant string.
+/// </summary>
+public sealed class SqlSource(InstanceConfig instance, string? password) : ISqlSource
+{
+    private readonly SqlConnection _connection = new(ConnectionString(instance, password));
+
+    public static string ConnectionString(InstanceConfig instance, string? password)
+    {
+        var b = new SqlConnectionStringBuilder
+        {
+            DataSource = instance.Server,
+            Encrypt = true,
+            TrustServerCertificate = instance.TrustServerCertificate,
+            ApplicationName = "SQLBulwark",
+        };
+        if (instance.Auth == AuthKind.Sql)
+        {
+            b.UserID = instance.User;
+            b.Password = password ?? "";
+        }
+        else b.IntegratedSecurity = true;
+        return b.ConnectionString;
+    }
+
+    public Task OpenAsync(CancellationToken ct) => _connection.OpenAsync(ct);
+
+    public async Task<List<Row>> QueryAsync(string? database, string sql, CancellationToken ct)
+    {
+        _connection.ChangeDatabase(database ?? "master");
+        using var cmd = new SqlCommand(sql, _connection);
+        using var reader = await cmd.ExecuteReaderAsync(ct);
+        var rows = new List<Row>();
+        while (await reader.ReadAsync(ct))
+        {
+            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (var i = 0; i < reader.FieldCount; i++)
+                values[reader.GetName(i)] = reader.IsDBNull(i) ? "" : Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture) ?? "";
+            rows.Add(new Row(values));
+        }
+        return rows;
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        _connection.Dispose();
+        return default;
+    }
 }

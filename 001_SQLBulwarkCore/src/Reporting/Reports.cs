@@ -151,8 +151,8 @@ public static class Reports
     }
 
     /// <summary>
-    /// Runs at most once per process, under a lock. A resolver set elsewhere makes the PdfSharp
-    /// setting throw; that case is tolerated. Any other failure propagates and leaves the flag
+    /// Runs at most once per process, under a lock. PdfSharpCore's resolver for the system's fonts
+    /// is set unless a resolver is already there; a setter that throws because one is set is tolerated. Any other failure propagates and leaves the flag
     /// false, so the next call retries.
     /// </summary>
     private static void EnsureFonts()
@@ -165,11 +165,11 @@ public static class Reports
             }
             try
             {
-                PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                PdfSharpCore.Fonts.GlobalFontSettings.FontResolver ??= new PdfSharpCore.Utils.FontResolver();
             }
-            catch (InvalidOperationException) when (PdfSharp.Fonts.GlobalFontSettings.FontResolver is not null || PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver is not null)
+            catch (InvalidOperationException) when (PdfSharpCore.Fonts.GlobalFontSettings.FontResolver is not null)
             {
-                // Another PdfSharp-based library already configured a resolver in this process.
+                // Another PdfSharpCore-based library already configured a resolver in this process.
             }
             _fontsConfigured = true;
         }
@@ -179,7 +179,7 @@ public static class Reports
     {
         // Fonts must be configured before the first document is rendered.
         EnsureFonts();
-        var doc = new MigraDoc.DocumentObjectModel.Document();
+        var doc = new MigraDocCore.DocumentObjectModel.Document();
         doc.Info.Title = input.Title;
         doc.Info.Author = "SQLBulwark";
 
@@ -189,10 +189,10 @@ public static class Reports
         style.Font.Size = 9;
 
         var section = doc.AddSection();
-        section.PageSetup.TopMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.8);
-        section.PageSetup.BottomMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.8);
-        section.PageSetup.LeftMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.8);
-        section.PageSetup.RightMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.8);
+        section.PageSetup.TopMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.8);
+        section.PageSetup.BottomMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.8);
+        section.PageSetup.LeftMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.8);
+        section.PageSetup.RightMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.8);
 
         // The footer shows the first 16 hex characters of the hash; the full value is printed at
         // the end.
@@ -203,7 +203,7 @@ public static class Reports
         var title = section.AddParagraph(input.Title);
         title.Format.Font.Size = 18;
         title.Format.Font.Bold = true;
-        title.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.DarkBlue;
+        title.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.DarkBlue;
         // The preparation time is not part of the hashed data, so two reports from the same scans
         // carry the same hash.
         section.AddParagraph($"Prepared {DateTime.UtcNow:yyyy-MM-dd HH:mm} UTC by {input.PreparedBy}. Tool: SQLBulwark {input.Scans.FirstOrDefault()?.ToolVersion}, rules {input.Scans.FirstOrDefault()?.RulesVersion}.");
@@ -215,14 +215,14 @@ public static class Reports
 
         var table = section.AddTable();
         table.Borders.Width = 0.5;
-        table.Borders.Color = MigraDoc.DocumentObjectModel.Colors.LightGray;
+        table.Borders.Color = MigraDocCore.DocumentObjectModel.Colors.LightGray;
         // Seven widths totalling 16.1 cm; the count must match the seven header labels below.
         foreach (var w in new[] { 5.0, 3.2, 2.4, 1.3, 1.3, 1.3, 1.3 })
         {
-            table.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(w));
+            table.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(w));
         }
         var header = table.AddRow();
-        header.Shading.Color = MigraDoc.DocumentObjectModel.Colors.LightGray;
+        header.Shading.Color = MigraDocCore.DocumentObjectModel.Colors.LightGray;
         header.Format.Font.Bold = true;
         var cols = new[] { "Instance", "Scanned (UTC)", "Score", "Crit.", "High", "Med.", "Low" };
         for (var c = 0; c < cols.Length; c++)
@@ -299,7 +299,7 @@ public static class Reports
         hash.Format.SpaceBefore = 12;
         hash.Format.Font.Size = 7;
 
-        var renderer = new MigraDoc.Rendering.PdfDocumentRenderer { Document = doc };
+        var renderer = new MigraDocCore.Rendering.PdfDocumentRenderer { Document = doc };
         renderer.RenderDocument();
         using var ms = new MemoryStream();
         // closeStream: false leaves the memory stream open for ToArray; the using block disposes

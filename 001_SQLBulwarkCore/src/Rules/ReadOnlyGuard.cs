@@ -16,7 +16,7 @@ namespace SQLBulwark.Core.Rules {
             @"\b(INSERT|UPDATE|DELETE|MERGE|DROP|ALTER|CREATE|TRUNCATE|GRANT|REVOKE|DENY"
           + @"|SHUTDOWN|RECONFIGURE|BACKUP|RESTORE|KILL|DBCC|WAITFOR|OPENROWSET|OPENDATASOURCE"
           + @"|OPENQUERY|BULK|INTO)\b",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // Every EXEC must name one of the allowed procedures.
         private static readonly Regex Exec = new(
