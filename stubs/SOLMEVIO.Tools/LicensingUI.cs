@@ -65,7 +65,11 @@ public sealed class LicensePanel : UserControl
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             _message.Text = (await core.ImportLicenseFileAsync(dlg.FileName)).message;
         };
-        void Progress(string text) => BeginInvoke(new Action(() => _message.Text = text));
+        void Progress(string text)
+        {
+            if (InvokeRequired) BeginInvoke(new Action(() => _message.Text = text));
+            else _message.Text = text;
+        }
         flow.Controls.AddRange(new Control[]
         {
             _status,
