@@ -608,7 +608,7 @@ internal sealed class MainForm : Form
                                       .ThenBy(x => x.RuleId, StringComparer.Ordinal))
         {
             var open = Scoring.OpenItems(r, accepted).Count;
-            // Error results always show "could not check". A failure shows "accepted" only when
+            // Unknown results always show "could not check". A failure shows "accepted" only when
             // every one of its items is accepted.
             var flag = r.Status == RuleStatus.Unknown ? "could not check" : open == 0 ? "accepted" : "open";
             var item = new ListViewItem(new[]
