@@ -53,8 +53,10 @@ public static class Scanner
                 databases = (await source.QueryAsync(null, DatabasesQuery, cancel)).Select(r => r.Get("name")).ToList();
             scan.Connected = true;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException && !cancel.IsCancellationRequested)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            // A connection cut short by Stop is a stopped scan, not a failed one.
+            cancel.ThrowIfCancellationRequested();
             scan.ConnectError = ex.Message;
             return scan;
         }
@@ -95,8 +97,9 @@ public static class Scanner
                 foreach (var row in await source.QueryAsync(db, rule.QueryText, cancel))
                     result.Items.Add(new FindingItem { Database = db ?? "", Item = row.Get("Item"), Detail = row.Get("Detail") });
         }
-        catch (SqlException ex) when (!cancel.IsCancellationRequested)
+        catch (SqlException ex)
         {
+            // After Stop the scan loop throws before this result is used.
             result.Status = RuleStatus.Unknown;
             result.Message = ex.Message;
             result.Items.Clear();
