@@ -131,7 +131,8 @@ sealed class Session(TcpClient client, ServerFile server, X509Certificate2 certi
         while (true)
         {
             (type, var body) = ReadMessage();
-            if (type == 0x01) Batch(Encoding.Unicode.GetString(body, (int)BinaryPrimitives.ReadUInt32LittleEndian(body), body.Length - (int)BinaryPrimitives.ReadUInt32LittleEndian(body)));
+            // A batch starts with ALL_HEADERS, whose first four bytes give its whole length.
+            if (type == 0x01) Batch(Encoding.Unicode.GetString(body[(int)BinaryPrimitives.ReadUInt32LittleEndian(body)..]));
             else if (type == 0x06) SendMessage(0x04, Done(0x0020, 0));
             else SendMessage(0x04, Concat(Error(50000, 16, "The SQL Server stand-in answers SQL batches only."), Done(0x0002, 0)));
         }
@@ -230,7 +231,8 @@ sealed class Session(TcpClient client, ServerFile server, X509Certificate2 certi
         }
         var columns = answer?.Columns is { Count: > 0 } c ? c : ["Item", "Detail"];
         var reply = new MemoryStream();
-        reply.Write(BitConverter.GetBytes((ushort)columns.Count).Prepend((byte)0x81).ToArray());
+        reply.WriteByte(0x81);
+        reply.Write(BitConverter.GetBytes((ushort)columns.Count));
         foreach (var column in columns)
         {
             reply.Write([0, 0, 0, 0, 0x01, 0x00, 0xE7, 0x40, 0x1F]);

@@ -52,7 +52,7 @@ public sealed class SqlSource(InstanceConfig instance, string? password) : ISqlS
 {
     private readonly SqlConnection _connection = new(ConnectionString(instance, password));
 
-    public static string ConnectionString(InstanceConfig instance, string? password)
+    private static string ConnectionString(InstanceConfig instance, string? password)
     {
         var b = new SqlConnectionStringBuilder
         {
