@@ -6,7 +6,7 @@ namespace SQLBulwark.Tests;
 public class ConfigTests
 {
     [Fact]
-    public void SettingsRoundTripAndADamagedFileIsMovedAside()
+    public void SettingsRoundTripALockedFileIsKeptAndADamagedFileIsMovedAside()
     {
         using var data = new TempData();
         var settings = new AppSettings { ScanEveryHours = 6 };
@@ -15,6 +15,10 @@ public class ConfigTests
         var loaded = SettingsStore.Load();
         Assert.Equal((6, "db1,1433", AuthKind.Sql, settings.Instances[0].Id),
             (loaded.ScanEveryHours, loaded.Instances[0].Server, loaded.Instances[0].Auth, loaded.Instances[0].Id));
+
+        using (new FileStream(Paths.SettingsFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => SettingsStore.Load());
+        Assert.Single(SettingsStore.Load().Instances);
 
         File.WriteAllText(Paths.SettingsFile, "{ not json");
         Assert.Empty(SettingsStore.Load().Instances);

@@ -67,7 +67,7 @@ public class ScanStoreTests
     }
 
     [Fact]
-    public void ADamagedAcceptedRisksFileIsMovedAsideAndTheStoreGoesOn()
+    public void ADamagedAcceptedRisksFileIsMovedAsideAndTheStoreGoesOnButALockedOneIsKept()
     {
         using var data = new TempData();
         var store = new ScanStore();
@@ -76,6 +76,10 @@ public class ScanStoreTests
         Assert.Empty(store.AcceptedKeys("a"));
         Assert.True(File.Exists(Paths.AcceptedFile + ".damaged"));
         store.Accept("a", "k", "r", "me");
+        Assert.Equal(["k"], store.AcceptedKeys("a"));
+
+        using (new FileStream(Paths.AcceptedFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => store.AcceptedKeys("a"));
         Assert.Equal(["k"], store.AcceptedKeys("a"));
     }
 }

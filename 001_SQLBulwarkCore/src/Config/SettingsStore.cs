@@ -54,10 +54,10 @@ public static class SettingsStore
             s.Instances = (s.Instances ?? new List<InstanceConfig>()).Where(i => i is not null).ToList();
             return s;
         }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is JsonException or UnauthorizedAccessException)
         {
-            // Any of these failures moves the file aside and starts from defaults, including a
-            // read that failed only because the file was locked.
+            // Either failure moves the file aside and starts from defaults. A read that failed
+            // only because the file was locked throws, so the next save cannot overwrite it.
             try { File.Move(path, path + ".damaged", overwrite: true); } catch (IOException) { }
             return new AppSettings();
         }
