@@ -13,7 +13,7 @@ internal sealed class InstanceDialog : Form
 {
     public InstanceConfig Instance { get; }
     /// <summary>
-    /// Set only by Validate_, and only for SQL Server login with a non-empty password box.
+    /// Set only by ValidateInput, and only for SQL Server login with a non-empty password box.
     /// </summary>
     public string? NewPassword { get; private set; }   // null = keep the saved one
 
@@ -39,7 +39,7 @@ internal sealed class InstanceDialog : Form
         AutoScaleMode = AutoScaleMode.Dpi;
         ClientSize = new System.Drawing.Size(520, 400);
 
-        // Index 0 is Windows and 1 is SQL login; UpdateEnabled, Validate_ and the line below all
+        // Index 0 is Windows and 1 is SQL login; UpdateEnabled, ValidateInput and the line below all
         // rely on this order.
         _auth.Items.AddRange(new object[] { "Windows authentication (the account running SQLBulwark)", "SQL Server login" });
         _auth.SelectedIndex = Instance.Auth == AuthKind.Sql ? 1 : 0;
@@ -82,10 +82,10 @@ internal sealed class InstanceDialog : Form
 
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new Padding(12) };
         // None keeps Save from closing the dialog by itself; the Click handler sets OK only after
-        // Validate_ passes.
+        // ValidateInput passes.
         var ok = new Button { Text = "Save", AutoSize = true, DialogResult = DialogResult.None };
         var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
-        ok.Click += (_, _) => { if (Validate_()) DialogResult = DialogResult.OK; };
+        ok.Click += (_, _) => { if (ValidateInput()) DialogResult = DialogResult.OK; };
         _test.Click += async (_, _) => await TestAsync();
         // With RightToLeft flow the first control added sits rightmost, so Cancel ends up on the
         // right and Test on the left.
@@ -121,7 +121,7 @@ internal sealed class InstanceDialog : Form
     /// Writes the form into Instance, on Test as well as on Save, so a test uses exactly what Save
     /// would store.
     /// </summary>
-    private bool Validate_()
+    private bool ValidateInput()
     {
         if (string.IsNullOrWhiteSpace(_server.Text)) { Say("Enter the server name.", false); return false; }
         if (_auth.SelectedIndex == 1 && string.IsNullOrWhiteSpace(_user.Text)) { Say("Enter the SQL login.", false); return false; }
@@ -138,7 +138,7 @@ internal sealed class InstanceDialog : Form
 
     private async Task TestAsync()
     {
-        if (!Validate_()) return;
+        if (!ValidateInput()) return;
         _test.Enabled = false;
         Say("Connecting...", true);
         try

@@ -683,8 +683,8 @@ internal sealed class MainForm : Form
         DriftFor = s =>
         {
             if (!Paid) return null;
-            var base0 = _store.LoadBaseline(s.InstanceId);
-            return base0 is null ? null : Drift.Compare(s, base0);
+            var baseline = _store.LoadBaseline(s.InstanceId);
+            return baseline is null ? null : Drift.Compare(s, baseline);
         },
     };
 
@@ -952,7 +952,7 @@ internal sealed class MainForm : Form
             text.LinkClicked += (_, e) => OpenUrl(e.Link?.LinkData as string);
             row.Controls.Add(text);
 
-            void Action(string label, Action a)
+            void AddButton(string label, Action a)
             {
                 var button = new Button { Text = label, AutoSize = true };
                 button.Click += (_, _) =>
@@ -967,9 +967,9 @@ internal sealed class MainForm : Form
 
             if (n.Kind == UpdateNoticeKind.NewVersion)
             {
-                if (n.ReleaseNotesUrl is not null) Action("Release notes", () => OpenUrl(n.ReleaseNotesUrl));
-                Action("Skip this version", () => _updateModel.SkipVersion(n));
-                Action("Don't show update messages", () => _updateModel.SetMessages(false));
+                if (n.ReleaseNotesUrl is not null) AddButton("Release notes", () => OpenUrl(n.ReleaseNotesUrl));
+                AddButton("Skip this version", () => _updateModel.SkipVersion(n));
+                AddButton("Don't show update messages", () => _updateModel.SetMessages(false));
             }
             else
             {
@@ -986,8 +986,8 @@ internal sealed class MainForm : Form
                     };
                     row.Controls.Add(add);
                 }
-                Action("Remind me later", () => _updateModel.ReminderShown());
-                Action("Don't show again", () => _updateModel.DontShowReminderAgain());
+                AddButton("Remind me later", () => _updateModel.ReminderShown());
+                AddButton("Don't show again", () => _updateModel.DontShowReminderAgain());
             }
             _updates.Controls.Add(row);
         }
