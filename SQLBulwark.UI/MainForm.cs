@@ -520,7 +520,7 @@ internal sealed class MainForm : Form
                     if (baseline is not null)
                     {
                         var drift = Drift.Compare(result, baseline);
-                        if (drift?.NewKeys is { Count: > 0 })
+                        if (drift.NewKeys is { Count: > 0 })
                             worse.Add($"{inst.DisplayName}: {drift.NewKeys.Count} new finding(s) since the baseline");
                     }
                 }
@@ -768,8 +768,7 @@ internal sealed class MainForm : Form
             _driftText.Text = "No baseline set for " + scan.InstanceName + ". 'Set today as the approved baseline' marks the current findings as approved.";
             return;
         }
-        // The baseline is non-null here, checked above.
-        var drift = Drift.Compare(scan, baseline)!;
+        var drift = Drift.Compare(scan, baseline);
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"Baseline set {_store.BaselineDate(scan.InstanceId)?.ToLocalTime():g}. Since then: {drift.NewKeys.Count} new, {drift.ResolvedKeys.Count} resolved.");
         // Keys use "|" between their parts; they are shown with " / ".
